@@ -471,7 +471,7 @@ namespace Protocols
 						byte data2 = 0x00;
 						message.Add(0x12);  // состояние дискретных входов
 						dlinsec += 3;
-						for (int i = 1; i < kol; i++)
+						for (int i = 1; i <= kol; i++)
 						{
 							// Input diN goes into bit N-1, with di1..di8 in the first byte and
 							// di9..di16 in the second. This is the bit order the decoder reads
