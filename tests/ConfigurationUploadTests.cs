@@ -105,6 +105,15 @@ namespace Protocols.Tests
 		}
 
 		[Fact]
+		public void BlockWithAWrongCrcIsDropped()
+		{
+			Load();
+			_connection.Receive(Ready.Replace("6B EC", "6B ED"));
+
+			Assert.Single(_connection.Answers);
+		}
+
+		[Fact]
 		public void CancelledUploadSendsNothingMore()
 		{
 			Load();
@@ -134,6 +143,19 @@ namespace Protocols.Tests
 
 			Assert.Empty(_connection.Answers);
 			Assert.Equal(new[] { "Config file not found" }, _connection.Texts);
+		}
+
+		[Theory]
+		[InlineData("44 54 02 00 0B 01 D4 D1", "Notification: ConfigurationUploadOk")]
+		[InlineData("44 54 06 00 0D 02 05 00 07 00 02 21", "Configuration status: Uploaded, 5, 7")]
+		[InlineData("44 54 04 00 07 00 03 00 BE 80", "Firmware: Ok, block 3")]
+		[InlineData("44 54 04 00 08 03 00 00 53 58", "Command: Halt, block 0")]
+		public void DeviceReportIsToldToTheUser(string block, string text)
+		{
+			_connection.Receive(block);
+
+			Assert.Equal(new[] { text }, _connection.Texts);
+			Assert.Empty(_connection.Answers);
 		}
 	}
 }

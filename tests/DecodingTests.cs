@@ -91,15 +91,23 @@ namespace Protocols.Tests
 		}
 
 		[Theory]
-		[InlineData(0x5D, 0x5A, "2302")] // one batch: only its last packet is answered
-		[InlineData(0x5A, 0x5A, "2302")]
-		[InlineData(0x5A, 0x5D, "2301 | 2302")] // a packet with the IMEI closes the open batch
-		[InlineData(0x5A, 0x5B, "2301 | 2302")] // so does a change of bb
-		public void AnswersAreBatched(byte firstHeader, byte secondHeader, string answers)
+		[InlineData(0x5D, 0x5A, false, "2302")] // one batch: only its last packet is answered
+		[InlineData(0x5A, 0x5A, false, "2302")]
+		[InlineData(0x5A, 0x5D, false, "2301 | 2302")] // a packet with the IMEI closes the open batch
+		[InlineData(0x5A, 0x5B, false, "2301 | 2302")] // so does a change of bb within one delivery
+		[InlineData(0x5A, 0x5B, true, "2301 | 2302")] // but not across deliveries, each answered already
+		public void AnswersAreBatched(byte firstHeader, byte secondHeader, bool separately, string answers)
 		{
 			var connection = new Connection();
-			connection.Receive(Connection.Packet(1, Connection.DateSection, firstHeader) +
-							   Connection.Packet(2, Connection.DateSection, secondHeader));
+			string first = Connection.Packet(1, Connection.DateSection, firstHeader);
+			string second = Connection.Packet(2, Connection.DateSection, secondHeader);
+			if (separately)
+			{
+				connection.Receive(first);
+				connection.Receive(second);
+			}
+			else
+				connection.Receive(first + second);
 
 			Assert.Equal(2, connection.Records.Count);
 			Assert.Equal(answers, connection.AnswersHex);
