@@ -168,7 +168,7 @@ namespace Protocols
 					TempSens = mtInfo.getSensorValue("caseopen");
 					if (!double.IsNaN(TempSens))
 					{
-						message.Add(0x21);
+						message.Add((byte)(0x20 | ((int)TempSens & 0x0F)));
 						dlinsec += 1;
 					}
 
@@ -499,7 +499,7 @@ namespace Protocols
 					}
 
 					kol = 16;
-					if (double.IsNaN(mtInfo.getSensorValue("di")))
+					if (double.IsNaN(mtInfo.getSensorValue("do")))
 						kol = 0;
 
 					if (kol > 0)
@@ -508,24 +508,24 @@ namespace Protocols
 						byte data2 = 0x00;
 						message.Add(0x22);  //состояние дискретных выходов
 						dlinsec += 3;
-						for (int i = 0; i <= kol; i++)
+						for (int i = 1; i <= kol; i++)
 						{
-							// Outputs are packed most-significant bit first: do0 goes into bit 7
-							// of the first byte and do8 into bit 7 of the second.
-							if (i <= 7)
+							// Output doN goes into bit N-1, as the inputs do, which is the bit
+							// order the decoder reads.
+							if (i <= 8)
 							{
 								byte temp = 0;
 								if (mtInfo.getSensorValue("do" + i) == 1)
-									temp = (byte)(1 << (7 - i));
+									temp = (byte)(1 << (i - 1));
 
 								data1 |= temp;
 
 							}
-							if ((i > 7) && (i <= 15))
+							if ((i > 8) && (i <= 16))
 							{
 								byte temp = 0;
 								if (mtInfo.getSensorValue("do" + i) == 1)
-									temp = (byte)(1 << (15 - i));
+									temp = (byte)(1 << (i - 9));
 
 								data2 |= temp;
 

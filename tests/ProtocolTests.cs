@@ -110,7 +110,7 @@ namespace Protocols.Tests
 				["sat"] = 8, ["lat"] = 55.5, ["lon"] = -37.25, ["speed"] = 72.4, ["angle"] = 90, ["alt"] = 150,
 				["vissat"] = 9, ["dist"] = 12.5, ["state"] = 300, ["act"] = 2, ["extpwr"] = 12.34, ["intpwr"] = 4.1,
 				["wifi"] = 3, ["di"] = 1, ["di1"] = 1, ["di16"] = 1, ["ai1"] = 5.5, ["therm2"] = 21,
-				["cnt1"] = 70000, ["rfid3"] = 4660, ["lls2"] = 1000,
+				["cnt1"] = 70000, ["rfid3"] = 4660, ["lls2"] = 1000, ["caseopen"] = 0, ["do"] = 1, ["do1"] = 1, ["do16"] = 1,
 			})
 				fix.addSensor(sensor.Key, sensor.Value);
 			var noFix = new MTInfo { IMEI = Connection.Imei, MTDate = new DateTime(2026, 12, 13, 21, 6, 0) };
@@ -123,7 +123,8 @@ namespace Protocols.Tests
 			Assert.Equal(fix.MTDate, receiver.Records[0].MTDate);
 			Connection.AssertSensors(receiver.Records[0],
 				"bb=0 sat=8 lat=55.5 lon=-37.25 speed=72.4 angle=90 alt=150 vissat=9 dist=12.5 state=300 act=2 " +
-				"extpwr=12.34 intpwr=4.1 wifi=3 di1=1 di2=0 di16=1 ai1=5.5 therm2=21 cnt1=70000 rfid1=4660 lls2=1000");
+				"extpwr=12.34 intpwr=4.1 wifi=3 di1=1 di2=0 di16=1 ai1=5.5 therm2=21 cnt1=70000 rfid1=4660 lls2=1000 " +
+				"caseopen=0 do1=1 do2=0 do16=1");
 			Assert.Equal(Connection.Imei, receiver.Records[1].IMEI);
 			Assert.Equal(noFix.MTDate, receiver.Records[1].MTDate);
 			Connection.AssertSensors(receiver.Records[1], "bb=0 gps_state=1 gsm=100 sat=0");
