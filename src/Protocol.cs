@@ -1569,11 +1569,11 @@ namespace Protocols
 											try
 											{
 												paket.MTDate = ParseDateTimeFromBcd(data, lenD + i);
-												i += 6;
 											}
 											catch
 											{
 											}
+											i += 6;
 										}
 										if (talol == 0x04)
 										{
