@@ -20,8 +20,8 @@ namespace Protocols
         ConfirmCanFilters,
         ConfirmDataTransferCapability,
         NotificationForServer,
-        RequestOfSatusUploadingConfiguration,
-        SatusUploadingConfiguration
+        RequestOfStatusUploadingConfiguration,
+        StatusUploadingConfiguration
 
     }
 }

@@ -9,7 +9,7 @@ namespace Protocols
         Temperature,
         MalfunctionMask,
         UnitEventsMask,
-        TotalFuelConsumtion,
+        TotalFuelConsumption,
         BatteryLevel,
 
         PneumaticSystemPressure,

@@ -840,9 +840,9 @@ namespace Protocols
 		private double GetRfid(MTInfo mtInfo)
 		{
 			// Returns the first present value among rfid1..rfid9, or NaN when none is set.
-			for (int state = 1; state < 10; state++)
+			for (int number = 1; number < 10; number++)
 			{
-				double rfid = mtInfo.getSensorValue(string.Format("rfid{0}", state));
+				double rfid = mtInfo.getSensorValue(string.Format("rfid{0}", number));
 				if (!double.IsNaN(rfid))
 					return rfid;
 			}
@@ -1004,7 +1004,7 @@ namespace Protocols
 												ToDB(info);
 
 
-										bool lastWithParirvoz = false;
+										bool lastWithParavoz = false;
 										bool withParavoz = false;
 										// Headers 0x5B/0x5E carry bb = 1, marking the last
 										// telemetry packet in a batch.
@@ -1039,30 +1039,30 @@ namespace Protocols
 											{
 												V3sendAnswer(Fort3LastPaketNum, 1);
 												Fort3NewParavoz = false;
-												lastWithParirvoz = true;
+												lastWithParavoz = true;
 											}
 										}
 
-										if (Fort3v40plus && !lastWithParirvoz && Fort3LastIMEI)
+										if (Fort3v40plus && !lastWithParavoz && Fort3LastIMEI)
 										{
 											if (packet[5] == 0x5d || packet[5] == 0x5e)
 											{
 												V3sendAnswer(Fort3LastPaketNum, 1);
 												Fort3NewParavoz = false;
-												lastWithParirvoz = true;
+												lastWithParavoz = true;
 											}
 										}
 
 										// A change of the bb flag between packets received within
 										// one buffer pass also closes the previous batch.
-										if (Fort3v40plus && !lastWithParirvoz && !withParavoz.Equals(Fort3LastBB) && _buffer.StartIndex>0)
+										if (Fort3v40plus && !lastWithParavoz && !withParavoz.Equals(Fort3LastBB) && _buffer.StartIndex>0)
 										{
 											V3sendAnswer(Fort3LastPaketNum, 1);
 											Fort3NewParavoz = false;
-											lastWithParirvoz = true;
+											lastWithParavoz = true;
 										}
 
-                                        if (Fort3v40plus && !lastWithParirvoz)
+                                        if (Fort3v40plus && !lastWithParavoz)
 										{
 											if (packet[5] == 0x5a || packet[5] == 0x5b)
 											{
@@ -1451,20 +1451,20 @@ namespace Protocols
 									if (idata == 0x03)
 									{
 										//Состояние State
-										byte state = (byte)(data[lenD + i++] & 0x0F);
-										if (state == 1)
+										byte strlen = (byte)(data[lenD + i++] & 0x0F);
+										if (strlen == 1)
 										{
 											paket.addSensor("state", data[lenD + i++]);
 										}
-										if (state == 2)
+										if (strlen == 2)
 										{
 											paket.addSensor("state", (data[lenD + i++] + data[lenD + i++] * 256));
 										}
-										if (state == 3)
+										if (strlen == 3)
 										{
 											paket.addSensor("state", (data[lenD + i++] + data[lenD + i++] * 256 + data[lenD + i++] * 256 * 256));
 										}
-										if (state == 4)
+										if (strlen == 4)
 										{
 											paket.addSensor("state", (data[lenD + i++] + data[lenD + i++] * 256 + data[lenD + i++] * 256 * 256 + data[lenD + i++] * 256 * 256 * 256));
 										}
@@ -1472,20 +1472,20 @@ namespace Protocols
 									if (idata == 0x04)
 									{
 										//Код события act
-										byte act = (byte)(data[lenD + i++] & 0x0F);
-										if (act == 1)
+										byte strlen = (byte)(data[lenD + i++] & 0x0F);
+										if (strlen == 1)
 										{
 											paket.addSensor("act", data[lenD + i++]);
 										}
-										if (act == 2)
+										if (strlen == 2)
 										{
 											paket.addSensor("act", (data[lenD + i++] + data[lenD + i++] * 256));
 										}
-										if (act == 3)
+										if (strlen == 3)
 										{
 											paket.addSensor("act", (data[lenD + i++] + data[lenD + i++] * 256 + data[lenD + i++] * 256 * 256));
 										}
-										if (act == 4)
+										if (strlen == 4)
 										{
 											paket.addSensor("act", (data[lenD + i++] + data[lenD + i++] * 256 + data[lenD + i++] * 256 * 256 + data[lenD + i++] * 256 * 256 * 256));
 										}
@@ -1562,8 +1562,8 @@ namespace Protocols
 									byte idata = (byte)((data[lenD + i] & 0xF0) >> 4);
 									if (idata == 0x01)
 									{
-										byte talol = (byte)(data[lenD + i++] & 0x0F);
-										if (talol == 0x06)
+										byte format = (byte)(data[lenD + i++] & 0x0F);
+										if (format == 0x06)
 										{
 											// Абсолютное время Date_Fix UTC
 											try
@@ -1575,7 +1575,7 @@ namespace Protocols
 											}
 											i += 6;
 										}
-										if (talol == 0x04)
+										if (format == 0x04)
 										{
 											//Абсолютное время Date_Fix Time_T Unix-style
 											long tmpvar = (long)(data[lenD + i++] + data[lenD + i++] * 256 + data[lenD + i++] * 256 * 256) + (long)(data[lenD + i++] * 256 * 256 * 256);
@@ -1604,8 +1604,8 @@ namespace Protocols
 									}
 									if (idata == 0x04)
 									{
-										byte talol = (byte)(data[lenD + i++] & 0x0F);
-										if (talol == 0x01)
+										byte format = (byte)(data[lenD + i++] & 0x0F);
+										if (format == 0x01)
 										{
 											//Координаты, скорость, курс, высота NavData
 											int znak = 1;
@@ -1650,7 +1650,7 @@ namespace Protocols
 											i += 16;
 										}
 
-										if (talol == 0x02) //New_NavData
+										if (format == 0x02) //New_NavData
 										{
 											paket.addSensor("lat", ConvertFromFortLatLon(data.GetLittleEndianFloat(lenD + i)));
 											paket.addSensor("lon", ConvertFromFortLatLon(data.GetLittleEndianFloat(lenD + i + 4)));
@@ -1839,11 +1839,11 @@ namespace Protocols
 									int idata = i;
 									// High nibble is the kind of data, low nibble the byte count
 									// or the channel.
-									var alfa = data[lenD + i].GetLeftHalf();
+									var kind = data[lenD + i].GetLeftHalf();
 									byte qty = data[lenD + i].GetRightHalf();
 									i++;
 
-									if (alfa == 0x01)
+									if (kind == 0x01)
 									{
 										for (int j = 0; j < qty; j++)
 										{
@@ -1853,7 +1853,7 @@ namespace Protocols
 										i += qty;
 									}
 
-									if (alfa == 0x02)
+									if (kind == 0x02)
 									{
 										for (int j = 0; j < qty; j++)
 										{
@@ -1863,7 +1863,7 @@ namespace Protocols
 										i += qty;
 									}
 
-									if (alfa == 0x03)
+									if (kind == 0x03)
 									{
 										// Channel 0 is stored as therm100.
 										if (qty == 0)
@@ -1874,7 +1874,7 @@ namespace Protocols
 									}
 
 									// напряжение ai1-ai2
-									if (alfa == 0x0C || alfa == 0x0D)
+									if (kind == 0x0C || kind == 0x0D)
 									{
 										// The channel comes from the tag byte just consumed, hence
 										// i - 1.
@@ -1884,7 +1884,7 @@ namespace Protocols
 									}
 
 									// ток ai1-ai2
-									if (alfa == 0x0E || alfa == 0x0F)
+									if (kind == 0x0E || kind == 0x0F)
 									{
 										var apnum = (byte)(data[lenD + i - 1] & 0x1F);
 										// The 0x0E/0x0F form carries a float current value, not
@@ -2271,12 +2271,12 @@ namespace Protocols
 									// count is the number of bytes.
 									for (int k = 0; k < cnt; k += 2)
 									{
-										var SNR = data[lenD + i++];
-										var SAT = data[lenD + i++];
-										int nSNR = -1;
-										if (SAT != 255)
-											nSNR = SAT.ConvertFromBcd();
-										paket.addSensor($"debug_vissat_snr_{SNR.ConvertFromBcd()}", nSNR);
+										var satNumber = data[lenD + i++];
+										var snrBcd = data[lenD + i++];
+										int snr = -1;
+										if (snrBcd != 255)
+											snr = snrBcd.ConvertFromBcd();
+										paket.addSensor($"debug_vissat_snr_{satNumber.ConvertFromBcd()}", snr);
 									}
 
 									cnt = data[lenD + i++];
@@ -2977,7 +2977,7 @@ namespace Protocols
 				byte sensorNumber = packet[i++];
 				// The sensor number is offset by 200 in names such as freq and therm, and by
 				// 300..350 in the can names.
-				int sensorPrfixValue = 200 + sensorNumber;
+				int sensorPrefixValue = 200 + sensorNumber;
 
 				while (i < sectionStartIndex + sectionLength)
 				{
@@ -2985,11 +2985,11 @@ namespace Protocols
 					switch (paramType)
 					{
 						case BluetoothParamType.Frequency: // частота
-							result.addSensor($"freq{sensorPrfixValue}", packet.GetLittleEndianUint(i) / 1000d);
+							result.addSensor($"freq{sensorPrefixValue}", packet.GetLittleEndianUint(i) / 1000d);
 							i += 4;
 							break;
 						case BluetoothParamType.Temperature: // температура
-							result.addSensor($"therm{sensorPrfixValue}", packet.GetLittleEndianShort(i) / 10d);
+							result.addSensor($"therm{sensorPrefixValue}", packet.GetLittleEndianShort(i) / 10d);
 							i += 2;
 							break;
 						case BluetoothParamType.MalfunctionMask: // маска неисправностей
@@ -3000,8 +3000,8 @@ namespace Protocols
 							result.addSensor($"can{310 + sensorNumber}", packet.GetLittleEndianUint(i));
 							i += 4;
 							break;
-						case BluetoothParamType.TotalFuelConsumtion: // общий расход топлива
-							result.addSensor($"cnt{sensorPrfixValue}", packet.GetLittleEndianUint(i) / 1000d);
+						case BluetoothParamType.TotalFuelConsumption: // общий расход топлива
+							result.addSensor($"cnt{sensorPrefixValue}", packet.GetLittleEndianUint(i) / 1000d);
 							i += 4;
 							break;
 						case BluetoothParamType.BatteryLevel: // заряд батареи
@@ -3541,7 +3541,7 @@ namespace Protocols
 						_additionalDataProcessor.Notification((NotificationCode)_buffer[1]);
 						break;
 
-					case AdditionDataBlockType.SatusUploadingConfiguration:
+					case AdditionDataBlockType.StatusUploadingConfiguration:
 						_additionalDataProcessor.StatusUploadingConfiguration((StatusUploadingConfigurationCode)_buffer[1],
 																			  _buffer.GetLittleEndianUshort(2),
 																			  _buffer.GetLittleEndianUshort(4));
