@@ -1290,8 +1290,7 @@ namespace Protocols
 		{
 			// Returns the two hex digits of the byte, which for BCD input are its two decimal
 			// digits.
-			string str = BCD.ToString("X2");
-			return str;
+			return BCD.ToString("X2");
 		}
 		/// <summary>
 		/// Returns null for an unknown version, a length beyond the data, an invalid BCD date, a
@@ -1368,10 +1367,9 @@ namespace Protocols
 								while (i < dlisec)
 								{
 									int idata1 = i;
-									byte idata;
 									// The high nibble selects the field. Date tags are matched on
 									// the full byte first.
-									idata = (byte)((data[lenD + i] & 0xF0) >> 4);
+									byte idata = (byte)((data[lenD + i] & 0xF0) >> 4);
 									switch (data[lenD + i])
 									{
 										case 0x16:
@@ -1921,7 +1919,7 @@ namespace Protocols
 										// length-prefixed value is little-endian.
 										if (data_2 < 0x0A)
 										{
-											int len1 = (int)data[lenD + i++];
+											int len1 = data[lenD + i++];
 
 											long value = 0;
 											for (int y = 0; y < len1; y++)
@@ -1934,7 +1932,7 @@ namespace Protocols
 										}
 										if (data_2 == 0x0A) // RFID
 										{
-											int len1 = (int)data[lenD + i++];
+											int len1 = data[lenD + i++];
 
 											UInt64 value = 0;
 											for (int y = 0; y < len1; y++)
@@ -1971,8 +1969,7 @@ namespace Protocols
 										// 0x01 - состояние 8 доп. дискретных входов 
 										if (data_2 == 0x01)
 										{
-											string val = "";
-											val = Convert.ToString(data[lenD + i++], 2);
+											string val = Convert.ToString(data[lenD + i++], 2);
 											while (val.Length < 8)
 												val = "0" + val;
 											for (int k = 7; k >= 0; k--)
@@ -1988,13 +1985,11 @@ namespace Protocols
 										// 0x02 - состояние 16 доп. дискретных входов 
 										if (data_2 == 0x02)
 										{
-											string val = "";
-											val = Convert.ToString(data[lenD + i++], 2);
+											string val = Convert.ToString(data[lenD + i++], 2);
 
 											while (val.Length < 8)
 												val = "0" + val;
-											string val2 = "";
-											val2 = Convert.ToString(data[lenD + i++], 2);
+											string val2 = Convert.ToString(data[lenD + i++], 2);
 											while (val2.Length < 8)
 												val2 = "0" + val2;
 
@@ -2013,8 +2008,7 @@ namespace Protocols
 										// 0x03 - состояние 24 доп. дискретных входов 
 										if (data_2 == 0x03)
 										{
-											string val = "";
-											val = Convert.ToString(data[lenD + i++], 2).PadLeft(8, '0');
+											string val = Convert.ToString(data[lenD + i++], 2).PadLeft(8, '0');
 											val = Convert.ToString(data[lenD + i++], 2).PadLeft(8, '0') + val;
 											val = Convert.ToString(data[lenD + i++], 2).PadLeft(8, '0') + val;
 
@@ -2029,23 +2023,19 @@ namespace Protocols
 										// 0x04 - состояние 32 доп. дискретных входов 
 										if (data_2 == 0x04)
 										{
-											string val = "";
-											val = Convert.ToString(data[lenD + i++], 2);
+											string val = Convert.ToString(data[lenD + i++], 2);
 											while (val.Length < 8)
 												val = "0" + val;
-											string val2 = "";
-											val2 = Convert.ToString(data[lenD + i++], 2);
+											string val2 = Convert.ToString(data[lenD + i++], 2);
 											while (val2.Length < 8)
 												val2 = "0" + val2;
 											val = val2 + val;
-											string val3 = "";
-											val3 = Convert.ToString(data[lenD + i++], 2);
+											string val3 = Convert.ToString(data[lenD + i++], 2);
 											while (val3.Length < 8)
 												val3 = "0" + val3;
 											val = val3 + val;
 
-											string val4 = "";
-											val4 = Convert.ToString(data[lenD + i++], 2);
+											string val4 = Convert.ToString(data[lenD + i++], 2);
 											while (val4.Length < 8)
 												val4 = "0" + val4;
 											val = val4 + val;
@@ -2066,8 +2056,7 @@ namespace Protocols
 										// 0x01 - состояние 8 доп. дискретных выходов 
 										if (data_2 == 0x01)
 										{
-											string val = "";
-											val = Convert.ToString(data[lenD + i++], 2);
+											string val = Convert.ToString(data[lenD + i++], 2);
 											while (val.Length < 8)
 												val = "0" + val;
 											for (int k = 7; k >= 0; k--)
@@ -2081,12 +2070,10 @@ namespace Protocols
 										// 0x02 - состояние 16 доп. дискретных выходов 
 										if (data_2 == 0x02)
 										{
-											string val = "";
-											val = Convert.ToString(data[lenD + i++], 2);
+											string val = Convert.ToString(data[lenD + i++], 2);
 											while (val.Length < 8)
 												val = "0" + val;
-											string val2 = "";
-											val2 = Convert.ToString(data[lenD + i++], 2);
+											string val2 = Convert.ToString(data[lenD + i++], 2);
 											while (val2.Length < 8)
 												val2 = "0" + val2;
 											val = val2 + val;
@@ -2102,16 +2089,13 @@ namespace Protocols
 										// 0x03 - состояние 24 доп. дискретных выходов 
 										if (data_2 == 0x03)
 										{
-											string val = "";
-											val = Convert.ToString(data[lenD + i++], 2);
+											string val = Convert.ToString(data[lenD + i++], 2);
 											while (val.Length < 8)
 												val = "0" + val;
-											string val2 = "";
-											val2 = Convert.ToString(data[lenD + i++], 2);
+											string val2 = Convert.ToString(data[lenD + i++], 2);
 											while (val2.Length < 8)
 												val2 = "0" + val2;
 											val = val2 + val;
-											val2 = "";
 											val2 = Convert.ToString(data[lenD + i++], 2);
 											while (val2.Length < 8)
 												val2 = "0" + val2;
@@ -2128,21 +2112,17 @@ namespace Protocols
 										// 0x04 - состояние 32 доп. дискретных выходов 
 										if (data_2 == 0x04)
 										{
-											string val = "";
-											val = Convert.ToString(data[lenD + i++], 2);
+											string val = Convert.ToString(data[lenD + i++], 2);
 											while (val.Length < 8)
 												val = "0" + val;
-											string val2 = "";
+											string val2 = Convert.ToString(data[lenD + i++], 2);
+											while (val2.Length < 8)
+												val2 = "0" + val2;
+											val = val2 + val;
 											val2 = Convert.ToString(data[lenD + i++], 2);
 											while (val2.Length < 8)
 												val2 = "0" + val2;
 											val = val2 + val;
-											val2 = "";
-											val2 = Convert.ToString(data[lenD + i++], 2);
-											while (val2.Length < 8)
-												val2 = "0" + val2;
-											val = val2 + val;
-											val2 = "";
 											val2 = Convert.ToString(data[lenD + i++], 2);
 											while (val2.Length < 8)
 												val2 = "0" + val2;
@@ -2233,7 +2213,7 @@ namespace Protocols
 									{
 										i++;
 										// The photo fragment runs to the end of the section.
-										int length_p = (int)(dlisec - i);
+										int length_p = dlisec - i;
 										// Archive number 0 starts a new photo with the text and
 										// type gathered so far, so those elements must come before
 										// the data.
@@ -2324,7 +2304,7 @@ namespace Protocols
 
 									if (type == 0x01)
 									{
-										int amplitudeDataLength = (byte)(data[lenD + i++] & 0x0F);
+										int amplitudeDataLength = data[lenD + i++] & 0x0F;
 										switch (amplitudeDataLength)
 										{
 											case 0x08:
@@ -2362,7 +2342,7 @@ namespace Protocols
 
 									if (type == 0x02)
 									{
-										int thresholdsDataLength = (byte)(data[lenD + i++] & 0x0F);
+										int thresholdsDataLength = data[lenD + i++] & 0x0F;
 										switch (thresholdsDataLength)
 										{
 											case 0x01:
@@ -2376,7 +2356,7 @@ namespace Protocols
 
 									if (type == 0x03)
 									{
-										int countersDataLength = (byte)(data[lenD + i++] & 0x0F);
+										int countersDataLength = data[lenD + i++] & 0x0F;
 										switch (countersDataLength)
 										{
 											case 0x03:
@@ -2402,7 +2382,7 @@ namespace Protocols
 
 									if (type == 0x04)
 									{
-										int additionalActionsDataLength = (byte)(data[lenD + i++] & 0x0F);
+										int additionalActionsDataLength = data[lenD + i++] & 0x0F;
 										switch (additionalActionsDataLength)
 										{
 											case 0x02:
@@ -2417,17 +2397,17 @@ namespace Protocols
 
 									if (type == 0x05)
 									{
-										int additionalAnalogInputDataLength = (byte)(data[lenD + i++] & 0x0F);
+										int additionalAnalogInputDataLength = data[lenD + i++] & 0x0F;
 										switch (additionalAnalogInputDataLength)
 										{
 											case 0x06:
 												paket.addSensor("ai11", ByteConverter.getShortFromLI(data, lenD + i));
 												i += 2;
-												paket.addSensor("ai13", (byte)(data[lenD + i]) / 10.0);
+												paket.addSensor("ai13", data[lenD + i] / 10.0);
 												i++;
 												paket.addSensor("ai12", ByteConverter.getShortFromLI(data, lenD + i));
 												i += 2;
-												paket.addSensor("ai14", (byte)(data[lenD + i]) / 10.0);
+												paket.addSensor("ai14", data[lenD + i] / 10.0);
 												i++;
 												break;
 											default:
@@ -2438,25 +2418,25 @@ namespace Protocols
 
 									if (type == 0x06)
 									{
-										int cellularNetworkDataLength = (byte)(data[lenD + i++] & 0x0F);
+										int cellularNetworkDataLength = data[lenD + i++] & 0x0F;
 										switch (cellularNetworkDataLength)
 										{
 											case 0x0F:
 												paket.addSensor("ai15", ByteConverter.getShortFromLI(data, lenD + i));
 												i += 2;
-												paket.addSensor("ai18", (byte)(data[lenD + i]) / 10.0);
+												paket.addSensor("ai18", data[lenD + i] / 10.0);
 												i++;
 												paket.addSensor("ai21", ByteConverter.getShortFromLI(data, lenD + i));
 												i += 2;
 												paket.addSensor("ai16", ByteConverter.getShortFromLI(data, lenD + i));
 												i += 2;
-												paket.addSensor("ai19", (byte)(data[lenD + i]) / 10.0);
+												paket.addSensor("ai19", data[lenD + i] / 10.0);
 												i++;
 												paket.addSensor("ai22", ByteConverter.getShortFromLI(data, lenD + i));
 												i += 2;
 												paket.addSensor("ai17", ByteConverter.getShortFromLI(data, lenD + i));
 												i += 2;
-												paket.addSensor("ai20", (byte)(data[lenD + i]) / 10.0);
+												paket.addSensor("ai20", data[lenD + i] / 10.0);
 												i++;
 												paket.addSensor("ai23", ByteConverter.getShortFromLI(data, lenD + i));
 												i += 2;
@@ -3508,7 +3488,7 @@ namespace Protocols
 			// Volts byte plus hundredths byte. For example, 0x12 0x34 gives 12.34.
 			return
 				Math.Round(
-					(data[index].ConvertFromBcd()) + (data[index + 1].ConvertFromBcd()) / (double)100, 2);
+					(data[index].ConvertFromBcd()) + (data[index + 1].ConvertFromBcd()) / 100.0, 2);
 		}
 
 		private void ParseAdditionalData(int dataLength)
