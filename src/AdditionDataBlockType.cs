@@ -1,6 +1,3 @@
-using FmUtils;
-using Protocols.MessageProtocol;
-
 namespace Protocols
 {
     /// <summary>

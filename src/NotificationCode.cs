@@ -1,8 +1,8 @@
-using FmUtils;
-using Protocols.MessageProtocol;
-
 namespace Protocols
 {
+    /// <summary>
+    /// Codes follow in declaration order from 0, so existing members must keep their positions.
+    /// </summary>
     internal enum NotificationCode : byte
     {
         // нет файла конфигурации
@@ -15,9 +15,6 @@ namespace Protocols
         //сигнал, что конфигурация применена, но необходимо перезагружтить станцию для того, чтобы получился запуск
         //под новой конфигурацией
         ConfigurationAppliedNeedRestart,
-        /// <summary>
-        /// Codes follow in declaration order from 0, so existing members must keep their positions.
-        /// </summary>
         ConfigurationTypeError,
         ConfigurationCrcError
     }

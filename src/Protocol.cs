@@ -6,7 +6,6 @@ using FmUtils;
 using FmUtils.Extensions;
 using FortProtocols;
 using System.IO;
-using System.Linq;
 
 namespace Protocols
 {

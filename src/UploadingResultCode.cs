@@ -1,5 +1,3 @@
-using FmUtils;
-
 namespace Protocols
 {
     internal enum UploadingResultCode : byte
